@@ -1,6 +1,5 @@
 namespace HouseClient
 {
-    using HouseCommon;
     using Openlab.Utils.Html;
     using System;
     using System.Collections.Generic;
