@@ -155,7 +155,7 @@ namespace HouseClient
             {
                 return baseUrl;
             }
-            return new Uri(new Uri(baseUrl), relative).ToString();
+            return new Uri(new Uri(baseUrl), relative).AbsoluteUri;
         }
     }
 }

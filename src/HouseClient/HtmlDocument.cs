@@ -7,12 +7,6 @@ namespace Openlab.Utils.Html
 {
     public class HtmlDocument : HtmlElement
     {
-        static HtmlDocument()
-        {
-            // Parse a form's fields as its children, as a browser does.
-            HtmlNode.ElementsFlags.Remove("form");
-        }
-
         private HtmlDocument(HtmlNode node) : base(node) { }
 
         public static HtmlDocument Create(string html)

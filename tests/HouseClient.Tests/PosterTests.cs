@@ -14,6 +14,18 @@ namespace HouseClient.Tests
 {
     public static class Listing
     {
+        /// <summary>Fails a login with a wrong password, then logs in, checks CheckLogin and posts the houses.</summary>
+        public static PostResult LogInAndPost<T>(string user, string password, string wrongPasswordMessage, params HouseData[] houses)
+            where T : HousePostBase, new()
+        {
+            Assert.Equal(new[] { wrongPasswordMessage }, StandIn.Post(StandIn.Poster<T>(user, "bad")).Logins);
+            T poster = StandIn.Poster<T>(user, password);
+            PostResult result = StandIn.Post(poster, houses);
+            Assert.Equal(new[] { "ok" }, result.Logins);
+            Assert.True(poster.CheckLogin());
+            return result;
+        }
+
         /// <summary>Checks the listing's page at the reported url and returns it.</summary>
         public static string AssertPosted(HousePostStatus status, string title, string price, string photo, string encoding = "utf-8")
         {
@@ -31,13 +43,8 @@ namespace HouseClient.Tests
         [Fact]
         public void LogsInAndPostsASaleAndARental()
         {
-            Assert.Equal(new[] { "您的用户名或密码有误" }, StandIn.Post(StandIn.Poster<Life0834Post>("life", "bad")).Logins);
-
-            Life0834Post poster = StandIn.Poster<Life0834Post>("life", "pw1");
-            PostResult result = StandIn.Post(poster, StandIn.House(HouseDataType.HSell, "西昌出售", 85, "邛海花园"),
-                StandIn.House(HouseDataType.HRent, "西昌出租", 1200, "邛海花园"));
-            Assert.Equal(new[] { "ok" }, result.Logins);
-            Assert.True(poster.CheckLogin());
+            PostResult result = Listing.LogInAndPost<Life0834Post>("life", "pw1", "您的用户名或密码有误",
+                StandIn.House(HouseDataType.HSell, "西昌出售", 85, "邛海花园"), StandIn.House(HouseDataType.HRent, "西昌出租", 1200, "邛海花园"));
             Listing.AssertPosted(result.Items[0], "西昌出售", "85万元", "src='/d/file/p/");
             Listing.AssertPosted(result.Items[1], "西昌出租", "1200元/月", "src='/d/file/p/");
             Assert.EndsWith("/fangchan/3/" + result.Items[0].Id + ".html", result.Items[0].Url);
@@ -50,13 +57,8 @@ namespace HouseClient.Tests
         [Fact]
         public void LogsInAndPostsASaleAndARentalAddingTheCommunity()
         {
-            Assert.Equal(new[] { "用户名或密码错误" }, StandIn.Post(StandIn.Poster<Lz0830ePost>("lz", "bad")).Logins);
-
-            Lz0830ePost poster = StandIn.Poster<Lz0830ePost>("lz", "pw2");
-            PostResult result = StandIn.Post(poster, StandIn.House(HouseDataType.Sale, "泸州出售", 66, "酒城花园"),
-                StandIn.House(HouseDataType.HRent, "泸州出租", 900, "酒城花园"));
-            Assert.Equal(new[] { "ok" }, result.Logins);
-            Assert.True(poster.CheckLogin());
+            PostResult result = Listing.LogInAndPost<Lz0830ePost>("lz", "pw2", "用户名或密码错误",
+                StandIn.House(HouseDataType.Sale, "泸州出售", 66, "酒城花园"), StandIn.House(HouseDataType.HRent, "泸州出租", 900, "酒城花园"));
             string sale = Listing.AssertPosted(result.Items[0], "泸州出售", "<td>66</td>", "<img src=\"http://img.0830e.com/upload/");
             Listing.AssertPosted(result.Items[1], "泸州出租", "<td>900</td>", "<img src=\"http://img.0830e.com/upload/");
             Assert.Contains("<th>id</th><td>" + result.Items[0].Id + "</td>", sale);
@@ -70,14 +72,10 @@ namespace HouseClient.Tests
         [Fact]
         public void LogsInSignsAndPostsAPublishedAndAHeldThread()
         {
-            Assert.Equal(new[] { "登录失败，您还可以尝试 4 次" }, StandIn.Post(StandIn.Poster<SuiningwangPost>("sn", "bad")).Logins);
-
-            SuiningwangPost poster = StandIn.Poster<SuiningwangPost>("sn", "pw3");
             HouseData held = StandIn.House(HouseDataType.HRent, "遂宁出租", 800, "河东小区");
             held.Content = "详见 http://example.invalid/";
-            PostResult result = StandIn.Post(poster, StandIn.House(HouseDataType.HSell, "遂宁出售", 55, "河东小区"), held);
-            Assert.Equal(new[] { "ok" }, result.Logins);
-            Assert.True(poster.CheckLogin());
+            PostResult result = Listing.LogInAndPost<SuiningwangPost>("sn", "pw3", "登录失败，您还可以尝试 4 次",
+                StandIn.House(HouseDataType.HSell, "遂宁出售", 55, "河东小区"), held);
 
             HousePostStatus published = result.Items[0];
             Assert.True(published.IsSuccess);
@@ -100,13 +98,8 @@ namespace HouseClient.Tests
         [Fact]
         public void LogsInWithTheVerifyCodeAndPostsWithAKnownAndANewCommunity()
         {
-            Assert.Equal(new[] { "您输入的帐号或密码不正确，请重新输入。" }, StandIn.Post(StandIn.Poster<CqQQPost>("10001", "bad")).Logins);
-
-            CqQQPost poster = StandIn.Poster<CqQQPost>("10001", "pw4");
-            PostResult result = StandIn.Post(poster, StandIn.House(HouseDataType.Sell, "重庆出售", 120, "龙湖花园"),
-                StandIn.House(HouseDataType.HRent, "重庆出租", 2500, "观音桥新城"));
-            Assert.Equal(new[] { "ok" }, result.Logins);
-            Assert.True(poster.CheckLogin());
+            PostResult result = Listing.LogInAndPost<CqQQPost>("10001", "pw4", "您输入的帐号或密码不正确，请重新输入。",
+                StandIn.House(HouseDataType.Sell, "重庆出售", 120, "龙湖花园"), StandIn.House(HouseDataType.HRent, "重庆出租", 2500, "观音桥新城"));
             string sale = Listing.AssertPosted(result.Items[0], "重庆出售", "<td>120</td>", "<img src=\"/photo/");
             string rent = Listing.AssertPosted(result.Items[1], "重庆出租", "<td>2500</td>", "<img src=\"/photo/");
             Assert.EndsWith("&id=" + result.Items[0].Id, result.Items[0].Url);
