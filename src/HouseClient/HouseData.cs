@@ -18,7 +18,6 @@ namespace HouseClient
     public enum HouseDataSubType
     {
         HHouse,
-        HVilla,
         HShop,
         HOffice,
         HStore,
@@ -28,7 +27,7 @@ namespace HouseClient
 
     public class HouseData
     {
-        private static readonly string[] SubTypeNames = { "住宅", "别墅", "商铺", "写字楼", "仓库", "厂房", "土地" };
+        private static readonly string[] SubTypeNames = { "住宅", "商铺", "写字楼", "仓库", "厂房", "土地" };
 
         public HouseData()
         {
