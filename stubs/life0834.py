@@ -4,7 +4,7 @@ list and a page for each stored listing."""
 import re
 import secrets
 
-from web import Sessions, answer, check_password, form_page, listing_page, options
+from web import Sessions, answer, check_password, form_page, listing_page, select
 
 HOSTS = r'www\.0834life\.com'
 SESSIONS = Sessions('ecmsmlusername')
@@ -31,11 +31,11 @@ def handle(req):
         if not user:
             return message('您还未登录')
         rows = [('信息标题', '<input name="title">'),
-                ('所在地区', '<select name="diqu">' + options(['', '西昌市', '德昌县', '会理市'], ['请选择', '西昌市', '德昌县', '会理市']) + '</select>'),
+                ('所在地区', select('diqu', ['', '西昌市', '德昌县', '会理市'], ['请选择', '西昌市', '德昌县', '会理市'])),
                 ('身份', '<input type="radio" name="senfeng" value="个人" checked>个人<input type="radio" name="senfeng" value="经纪人">经纪人'),
                 ('户型-室', '<input name="shi">'), ('户型-厅', '<input name="ting">'), ('户型-卫', '<input name="wei">'),
                 ('面积', '<input name="mianji">'), ('楼层', '<input name="louceng">'), ('朝向', '<input name="chaoxiang">'),
-                ('装修情况', '<select name="zhuangxiu">' + options(['毛坯', '简装', '精装', '豪装']) + '</select>'),
+                ('装修情况', select('zhuangxiu', ['毛坯', '简装', '精装', '豪装'])),
                 ('金额', '<input name="jiage">'), ('详情描述', '<input type="hidden" name="smalltext">'),
                 ('联系人', '<input name="lxr">'), ('联系电话', '<input name="mycontact">'), ('详细地址', '<input name="dizhi">')]
         return form_page('ecms.php', rows, [('enews', 'MAddInfo'), ('mid', '21'), ('classid', req.args['classid']),

@@ -3,7 +3,7 @@ img.0830e.com: login, the sale and rent forms, the community lookup and the comm
 upload, the listing posts, the member's lists and a page for each stored listing."""
 import re
 
-from web import Sessions, answer, check_password, form_page, listing_page, options, redirect
+from web import Sessions, answer, check_password, form_page, listing_page, redirect, select
 
 HOSTS = r'(2sf|img)\.0830e\.com'
 SESSIONS = Sessions('lzuser')
@@ -18,14 +18,10 @@ def alert(text):
     return answer("<script>alert('%s');</script>" % text)
 
 
-def select(name, values):
-    return '<select name="%s">%s</select>' % (name, options(values))
-
-
 def listing_form(sale):
     rows = [('小区名称：', '<input name="xqname">'),
-            ('小区地址：', '<select name="xqid">' + options(['0'] + [str(i + 1) for i in range(len(DISTRICTS))],
-                                                          ['请选择'] + DISTRICTS) + '</select><input name="address">'),
+            ('小区地址：', select('xqid', ['0'] + [str(i + 1) for i in range(len(DISTRICTS))], ['请选择'] + DISTRICTS)
+             + '<input name="address">'),
             ('小区标点：', '<input name="map">'), ('公交线路：', '<input name="bus1"><input name="bus2">'),
             ('建成日期：', '<input name="year">'), ('物管费：', '<input name="wgf">'), ('房源标题：', '<input name="title">'),
             ('房型：', select('shi', '123456') + '室' + select('ting', '01234') + '厅' + select('wei', '01234') + '卫'

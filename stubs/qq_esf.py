@@ -7,7 +7,7 @@ import re
 import urllib.parse
 
 import qq_login
-from web import Sessions, answer, form_page, listing_page, options
+from web import Sessions, answer, form_page, listing_page, select
 
 HOSTS = r'esf\.\w+\.qq\.com'
 SESSIONS = Sessions('PHPSESSID')
@@ -24,10 +24,6 @@ def data(obj):
 
 def radios(name, texts):
     return ''.join('<input type="radio" name="%s" value="%d">%s' % (name, i, t) for i, t in enumerate(texts))
-
-
-def select(name, values):
-    return '<select name="%s">%s</select>' % (name, options(values))
 
 
 def listing_form(sale):

@@ -7,7 +7,7 @@ import hashlib
 import html
 import re
 
-from web import ACCOUNTS, Sessions, answer, form_page, options, redirect
+from web import ACCOUNTS, Sessions, answer, form_page, redirect, select
 
 HOSTS = r'www\.suiningwang\.com'
 ENCODING = 'gbk'  # the site declares gb2312; gbk is the superset that browsers use for it
@@ -62,7 +62,7 @@ def handle(req):
         if req.method == 'GET':
             before = '<form action="search.php"><input name="srchtxt"></form><form action="member.php?mod=logging&action=logout"></form>'
             return form_page('forum.php?mod=post&action=newthread&fid=138&extra=&topicsubmit=yes',
-                             [('分类', '<select name="typeid">' + options(['0', '39', '38', '581'], ['选择', '出售', '整租', '合租']) + '</select>'),
+                             [('分类', select('typeid', ['0', '39', '38', '581'], ['选择', '出售', '整租', '合租'])),
                               ('标题', '<input name="subject">'), ('内容', '<textarea name="message"></textarea>')],
                              [('formhash', 'f1')], ENCODING, before=before)
         if not req.form.get('subject') or not req.form.get('message'):

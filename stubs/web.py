@@ -83,3 +83,7 @@ def form_page(action, rows, hidden=(), encoding='utf-8', row='<tr><td>%s</td><td
 
 def options(values, texts=None):
     return ''.join('<option value="%s">%s</option>' % (v, t) for v, t in zip(values, texts or values))
+
+
+def select(name, values, texts=None):
+    return '<select name="%s">%s</select>' % (name, options(values, texts))

@@ -128,14 +128,16 @@ namespace HouseClient
             SetSelect(select, o => OptionValue(o) == value, defaultIndex);
         }
 
+        /// <summary>The first element that matches, else the one at defaultIndex (none for -1 or past the end).</summary>
+        private static HtmlElement Choose(List<HtmlElement> elements, Predicate<HtmlElement> match, int defaultIndex)
+        {
+            HtmlElement found = elements.Find(match);
+            return found == null && defaultIndex >= 0 && defaultIndex < elements.Count ? elements[defaultIndex] : found;
+        }
+
         private void SetSelect(HtmlElement select, Predicate<HtmlElement> match, int defaultIndex)
         {
-            List<HtmlElement> options = select.GetElementsByTagName("option");
-            HtmlElement option = options.Find(match);
-            if (option == null && defaultIndex >= 0 && defaultIndex < options.Count)
-            {
-                option = options[defaultIndex];
-            }
+            HtmlElement option = Choose(select.GetElementsByTagName("option"), match, defaultIndex);
             if (option != null)
             {
                 SetFieldValue(select, OptionValue(option));
@@ -157,12 +159,7 @@ namespace HouseClient
         /// <summary>Checks the radio of first's group whose following text is text.</summary>
         public void SelectRadioByNextText(HtmlElement firstRadio, string text, int defaultIndex)
         {
-            List<HtmlElement> radios = GetGroup(firstRadio);
-            HtmlElement radio = radios.Find(r => NextText(r) == text);
-            if (radio == null && defaultIndex >= 0 && defaultIndex < radios.Count)
-            {
-                radio = radios[defaultIndex];
-            }
+            HtmlElement radio = Choose(GetGroup(firstRadio), r => NextText(r) == text, defaultIndex);
             if (radio != null)
             {
                 SetValue(radio.GetAttributeString("name", string.Empty), radio.GetAttributeString("value", "on"));
