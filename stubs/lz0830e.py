@@ -72,7 +72,7 @@ def handle(req):
     if req.path in ('/my/addshouse.aspx', '/my/addzhouse.aspx'):
         return listing_form(req.path == '/my/addshouse.aspx')
     if req.path == '/include/xqdatadp.ashx':
-        for c in COMMUNITIES:
+        for c in reversed(COMMUNITIES):  # the newest of the same name
             if c['FloName'] == req.args.get('key'):
                 return answer("{name:'%s',address:'%s',xiaoquid:'%s',map:'%s',gongjiaoa:'',gongjiaob:'',year:'%s',"
                               "wuguanfeia:'%s',wiguanfeib:''}" % (c['FloName'], c['FAddr'], c['id'], c['PointImg'],
@@ -80,8 +80,8 @@ def handle(req):
         return answer('', ctype='text/plain')
     if req.path == '/my/distadd.aspx':
         if req.method == 'POST':
-            if not req.form.get('FloName') or any(c['FloName'] == req.form['FloName'] for c in COMMUNITIES):
-                return alert('小区已存在或名称为空')
+            if not req.form.get('FloName'):
+                return alert('小区名称为空')
             COMMUNITIES.append(dict(req.form, id=str(len(COMMUNITIES) + 1)))
             return alert('添加成功')
         return form_page('distadd.aspx', [('小区名称', '<input name="FloName">'), ('所在区域', select('District', DISTRICTS)),

@@ -1,8 +1,9 @@
 """A plain stand-in for the QQ sign-in service, not the service itself: the pages of
 ui./xui./check.ptlogin2.qq.com, ptlogin2.qq.com and captcha.qq.com that CqQQPost reads. /check
 gives a verify code, or none for an account marked "captcha", which must type the code that
-/getimage issues (printed on this console). /login checks the hash of password, uin and code
-that CqQQPost makes and sets the QQ cookies on qq.com."""
+/getimage issues (printed on this console); for an account it does not know, it gives no uin.
+/login checks the hash of password, uin and code that CqQQPost makes and sets the QQ cookies on
+qq.com."""
 import hashlib
 import random
 import secrets
@@ -43,7 +44,9 @@ def handle(req):
                       'serverip:""};</script></html>' % sig, cookies=['pt_login_sig=%s; Domain=ptlogin2.qq.com; Path=/' % sig])
     if req.host == 'check.ptlogin2.qq.com' and req.path == '/check':
         uin = ''.join('\\x%02x' % b for b in uin_bytes(user))
-        if 'captcha' in ACCOUNTS.get(user, ('', ()))[1]:
+        if user not in ACCOUNTS:
+            return answer("ptui_checkVC('1','');", ctype='text/plain')
+        if 'captcha' in ACCOUNTS[user][1]:
             return answer("ptui_checkVC('1','','%s','');" % uin, ctype='text/plain')
         CODES[user] = ('!' + ''.join(random.choices(string.ascii_uppercase, k=3)), secrets.token_hex(8))
         return answer("ptui_checkVC('0','%s','%s','%s');" % (CODES[user][0], uin, CODES[user][1]), ctype='text/plain')

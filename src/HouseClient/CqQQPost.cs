@@ -194,6 +194,11 @@ namespace HouseClient
         private void SubmitLogin(string imgCode)
         {
             Thread.Sleep(2000);
+            if (uin == null)
+            {
+                LoginCallback(false, StringResource.FormError);
+                return;
+            }
             string passWord = GetPassword(uin, CurrentSiteUser.Password, imgCode);
             long millStartTime = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
             string body = PostHelper.DownloadString("http://ptlogin2.qq.com/login?u=" + CurrentSiteUser.UserName + "&p=" + passWord + "&verifycode=" + imgCode + "&aid=" + appId + "&u1=http%3A%2F%2Fesf." + this.CityId + ".qq.com%2F" + userType + "%2F&h=1&ptredirect=1&ptlang=" + lang + "&daid=" + daid + "&from_ui=1&dumy=&low_login_enable=0&regmaster=&fp=loginerroralert&action=7-32-" + millStartTime + "&mibao_css=&t=1&g=1&js_ver=" + ptui_version + "&js_type=1&login_sig=" + login_sig + "&pt_vcode_v1=0&pt_verifysession_v1=" + pt_verifysession + "&pt_rsa=0&pt_uistyle=17", "//ui.ptlogin2.qq.com/cgi-bin/login?hide_title_bar=0&low_login=0&qlogin_auto_login=0&no_verifyimg=1&link_target=blank&appid=5000701&daid=108&style=12&target=top&s_url=http://esf." + this.CityId + ".qq.com/my/&pt_no_auth=1&style=11&hide_close_icon=1&hide_title_bar=1");
@@ -641,8 +646,8 @@ namespace HouseClient
 
 
             Hashtable container = JSON.JsonDecode(body) as Hashtable;
-            Hashtable con1 = container["tip"] as Hashtable;
-            if (con1["code"].ToString() == "0")
+            Hashtable con1 = container != null ? container["tip"] as Hashtable : null;
+            if (con1 != null && con1["code"].ToString() == "0")
             {
                 string refId = null;
                 string adUrl = null;
@@ -666,7 +671,7 @@ namespace HouseClient
             }
             else
             {
-                PostNext(con1["message"].ToString());
+                PostNext(con1 != null ? con1["message"].ToString() : GetErrorMsg(body, "WriteForm:"));
             }
         }
         string areaId = null;
@@ -690,7 +695,7 @@ namespace HouseClient
 
 
             Hashtable container = JSON.JsonDecode(responseStr) as Hashtable;
-            if (container.ContainsKey("data"))
+            if (container != null && container.ContainsKey("data"))
             {
                 ArrayList list = container["data"] as ArrayList;
 
@@ -743,8 +748,8 @@ namespace HouseClient
                 PostHelper.PostForm(createUrl, CurUrl, createAreaPage, null, ref responseStr);
 
                 container = JSON.JsonDecode(responseStr) as Hashtable;
-                Hashtable con1 = container["tip"] as Hashtable;
-                if (con1["code"].ToString() == "1")
+                Hashtable con1 = container != null ? container["tip"] as Hashtable : null;
+                if (con1 != null && con1["code"].ToString() == "1")
                 {
                     Hashtable con2 = container["data"] as Hashtable;
                     areaId = con2["community_id"].ToString();
@@ -752,7 +757,7 @@ namespace HouseClient
                 }
                 else
                 {
-                    _errorMsg = con1["message"].ToString();
+                    _errorMsg = con1 != null ? con1["message"].ToString() : GetErrorMsg(responseStr, "GetAreaInfo:");
                 }
 
 

@@ -1,6 +1,8 @@
 /*
- * JSON text to Hashtable, ArrayList and plain values, through the framework's JavaScriptSerializer.
+ * JSON text to Hashtable, ArrayList and plain values, through the framework's JavaScriptSerializer;
+ * null for text that is empty or not JSON.
  */
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
@@ -11,7 +13,14 @@ namespace Openlab.Common
     {
         public static object JsonDecode(string json)
         {
-            return Convert(new JavaScriptSerializer().DeserializeObject(json));
+            try
+            {
+                return Convert(new JavaScriptSerializer().DeserializeObject(json));
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
 
         private static object Convert(object value)

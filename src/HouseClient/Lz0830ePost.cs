@@ -76,7 +76,7 @@ namespace HouseClient
         private void GetAreaInfo(bool isFrist)
         {
             this.mArea = null;
-            string url = HousePostBase.GetContextUrl(base.CurUrl, "/include/xqdatadp.ashx?key=" + base.CurrentHouseData.AreaName);
+            string url = HousePostBase.GetContextUrl(base.CurUrl, "/include/xqdatadp.ashx?key=" + Uri.EscapeDataString(base.CurrentHouseData.AreaName));
             string str = base.PostHelper.DownloadString(url, base.CurUrl);
             if (str.Length > 20)
             {
@@ -95,7 +95,7 @@ namespace HouseClient
                     this.mArea = info;
                 }
             }
-            if (isFrist && this.AddArea())
+            if (isFrist && this.mArea == null && this.AddArea())
             {
                 this.GetAreaInfo(false);
             }

@@ -60,10 +60,12 @@ namespace HouseClient.Tests
             PostResult result = Listing.LogInAndPost<Lz0830ePost>("lz", "pw2", "用户名或密码错误",
                 StandIn.House(HouseDataType.Sale, "泸州出售", 66, "酒城花园"), StandIn.House(HouseDataType.HRent, "泸州出租", 900, "酒城花园"));
             string sale = Listing.AssertPosted(result.Items[0], "泸州出售", "<td>66</td>", "<img src=\"http://img.0830e.com/upload/");
-            Listing.AssertPosted(result.Items[1], "泸州出租", "<td>900</td>", "<img src=\"http://img.0830e.com/upload/");
+            string rent = Listing.AssertPosted(result.Items[1], "泸州出租", "<td>900</td>", "<img src=\"http://img.0830e.com/upload/");
             Assert.Contains("<th>id</th><td>" + result.Items[0].Id + "</td>", sale);
             // The map point comes from the community the poster added ("1,2" for a listing without one).
             Assert.Contains("<th>map</th><td>1,2</td>", sale);
+            // The rental finds that community and adds no second one.
+            Assert.Contains(Regex.Match(sale, "<th>xqid</th><td>\\d+</td>").Value, rent);
         }
     }
 
@@ -128,6 +130,14 @@ namespace HouseClient.Tests
             Assert.Equal(new[] { "ok" }, StandIn.Post(poster).Logins);
             Assert.Equal(new[] { "您输入的验证码不正确，请重新输入。", "ok" }, answers);
             Assert.Equal(3, images.FindAll(i => i != null && i.Width > 0).Count);
+        }
+
+        [Fact]
+        public void ReportsAFailedLoginWhenTheCheckGivesNoUin()
+        {
+            CqQQPost poster = StandIn.Poster<CqQQPost>("10009", "pw");
+            poster.ImageCodeRequested += e => poster.InputImageCodeCallback("abcd", (ok, msg) => { });
+            Assert.Equal(new[] { StringResource.FormError }, StandIn.Post(poster).Logins);
         }
     }
 
