@@ -4,7 +4,6 @@ namespace HouseClient
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Runtime.CompilerServices;
 
     public class Lz0830ePost : HousePostBase
     {
@@ -31,9 +30,9 @@ namespace HouseClient
             page.SetValue("FAddr", base.CurrentHouseData.Address);
             page.SetValue("ManageMoney", base.CurrentHouseData.PropFee.ToString());
             page.SetValue("OpenTime", base.CurrentHouseData.HouseAge.ToString() + "-1-1");
-            string str2 = page.Form.GetAttributeString("action", string.Empty);
-            str2 = HousePostBase.GetContextUrl(this.addAreaUrl, str2);
-            base.PostHelper.PostForm(str2, this.addAreaUrl, page, null, ref body);
+            string actionUrl = page.Form.GetAttributeString("action", string.Empty);
+            actionUrl = HousePostBase.GetContextUrl(this.addAreaUrl, actionUrl);
+            base.PostHelper.PostForm(actionUrl, this.addAreaUrl, page, null, ref body);
             if (body.Contains("添加成功"))
             {
                 return true;
@@ -49,17 +48,21 @@ namespace HouseClient
         private string GetErrorMsg(string body, string tag)
         {
             string msg = null;
-            if (string.IsNullOrEmpty(msg) && CrawlHelper.TrySubString(body, "alert('", "'", ref msg))
+            if (string.IsNullOrEmpty(msg))
             {
+                CrawlHelper.TrySubString(body, "alert('", "'", ref msg);
             }
-            if (string.IsNullOrEmpty(msg) && CrawlHelper.TrySubString(body, "alert(\"", "\"", ref msg))
+            if (string.IsNullOrEmpty(msg))
             {
+                CrawlHelper.TrySubString(body, "alert(\"", "\"", ref msg);
             }
-            if (string.IsNullOrEmpty(msg) && CrawlHelper.TrySubString(body, "'msg':'", "'", ref msg))
+            if (string.IsNullOrEmpty(msg))
             {
+                CrawlHelper.TrySubString(body, "'msg':'", "'", ref msg);
             }
-            if (string.IsNullOrEmpty(msg) && CrawlHelper.TrySubString(body, "Pubfailed(\"", "\"", ref msg))
+            if (string.IsNullOrEmpty(msg))
             {
+                CrawlHelper.TrySubString(body, "Pubfailed(\"", "\"", ref msg);
             }
             if (string.IsNullOrEmpty(msg) && (body.Length < 50))
             {
@@ -77,19 +80,19 @@ namespace HouseClient
         {
             this.mArea = null;
             string url = HousePostBase.GetContextUrl(base.CurUrl, "/include/xqdatadp.ashx?key=" + Uri.EscapeDataString(base.CurrentHouseData.AreaName));
-            string str = base.PostHelper.DownloadString(url, base.CurUrl);
-            if (str.Length > 20)
+            string body = base.PostHelper.DownloadString(url, base.CurUrl);
+            if (body.Length > 20)
             {
                 AreaInfo info = new AreaInfo();
-                CrawlHelper.TrySubString(str, "name:'", "'", ref info.Name);
-                CrawlHelper.TrySubString(str, "address:'", "'", ref info.Address);
-                CrawlHelper.TrySubString(str, "xiaoquid:'", "'", ref info.XiaoquId);
-                CrawlHelper.TrySubString(str, "map:'", "'", ref info.Map);
-                CrawlHelper.TrySubString(str, "gongjiaoa:'", "'", ref info.Gongjiaoa);
-                CrawlHelper.TrySubString(str, "gongjiaob:'", "'", ref info.Gongjiaob);
-                CrawlHelper.TrySubString(str, "year:'", "'", ref info.Year);
-                CrawlHelper.TrySubString(str, "wuguanfeia:'", "'", ref info.WuguanFeia);
-                CrawlHelper.TrySubString(str, "wiguanfeib:'", "'", ref info.WuguanFeib);
+                CrawlHelper.TrySubString(body, "name:'", "'", ref info.Name);
+                CrawlHelper.TrySubString(body, "address:'", "'", ref info.Address);
+                CrawlHelper.TrySubString(body, "xiaoquid:'", "'", ref info.XiaoquId);
+                CrawlHelper.TrySubString(body, "map:'", "'", ref info.Map);
+                CrawlHelper.TrySubString(body, "gongjiaoa:'", "'", ref info.Gongjiaoa);
+                CrawlHelper.TrySubString(body, "gongjiaob:'", "'", ref info.Gongjiaob);
+                CrawlHelper.TrySubString(body, "year:'", "'", ref info.Year);
+                CrawlHelper.TrySubString(body, "wuguanfeia:'", "'", ref info.WuguanFeia);
+                CrawlHelper.TrySubString(body, "wiguanfeib:'", "'", ref info.WuguanFeib);
                 if (!string.IsNullOrEmpty(info.Name))
                 {
                     this.mArea = info;
@@ -116,8 +119,8 @@ namespace HouseClient
             }
             else
             {
-                string str3 = this.GetErrorMsg(body, "LoginProc:");
-                base.LoginCallback(false, str3);
+                string msg = this.GetErrorMsg(body, "LoginProc:");
+                base.LoginCallback(false, msg);
             }
         }
 
@@ -128,163 +131,163 @@ namespace HouseClient
             if (body.Contains("名称："))
             {
                 this.GetAreaInfo(true);
-                string formHtmlByIndex = HousePostWebPage.GetFormHtmlByIndex(body, 1);
-                this.curPage = HousePostWebPage.Create(formHtmlByIndex);
-                foreach (HtmlElement element4 in this.curPage.Form.GetElementsByTagName("dl"))
+                string formHtml = HousePostWebPage.GetFormHtmlByIndex(body, 1);
+                this.curPage = HousePostWebPage.Create(formHtml);
+                foreach (HtmlElement row in this.curPage.Form.GetElementsByTagName("dl"))
                 {
-                    string text = element4.Text;
+                    string text = row.Text;
                     if (text.Contains("名称："))
                     {
-                        List<HtmlElement> elementsByTagName = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(elementsByTagName[0], base.CurrentHouseData.AreaName);
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.AreaName);
                     }
                     else if (text.Contains("地址："))
                     {
-                        List<HtmlElement> list2 = element4.GetElementsByTagName("select");
+                        List<HtmlElement> elements = row.GetElementsByTagName("select");
                         if (this.mArea != null)
                         {
-                            this.curPage.SetFieldValue(list2[0], this.mArea.XiaoquId);
+                            this.curPage.SetFieldValue(elements[0], this.mArea.XiaoquId);
                         }
                         else
                         {
-                            this.curPage.SetSelectByText(list2[0], base.CurrentHouseData.Wymc, 1);
+                            this.curPage.SetSelectByText(elements[0], base.CurrentHouseData.Wymc, 1);
                         }
-                        list2 = element4.GetElementsByTagName("input");
+                        elements = row.GetElementsByTagName("input");
                         if (this.mArea != null)
                         {
-                            this.curPage.SetFieldValue(list2[0], this.mArea.Address);
+                            this.curPage.SetFieldValue(elements[0], this.mArea.Address);
                         }
                         else
                         {
-                            this.curPage.SetFieldValue(list2[0], base.CurrentHouseData.Address);
+                            this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.Address);
                         }
                     }
                     else if (text.Contains("标点："))
                     {
-                        List<HtmlElement> list3 = element4.GetElementsByTagName("input");
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
                         string point = (this.mArea != null) ? this.mArea.Map : base.CurrentHouseData.MapInfo;
-                        this.curPage.SetFieldValue(list3[0], point);
+                        this.curPage.SetFieldValue(elements[0], point);
                     }
                     else if (text.Contains("线路："))
                     {
-                        List<HtmlElement> list4 = element4.GetElementsByTagName("input");
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
                         if (this.mArea != null)
                         {
-                            this.curPage.SetFieldValue(list4[0], this.mArea.Gongjiaoa);
-                            this.curPage.SetFieldValue(list4[1], this.mArea.Gongjiaob);
+                            this.curPage.SetFieldValue(elements[0], this.mArea.Gongjiaoa);
+                            this.curPage.SetFieldValue(elements[1], this.mArea.Gongjiaob);
                         }
                     }
                     else if (text.Contains("日期："))
                     {
-                        List<HtmlElement> list5 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list5[0], base.CurrentHouseData.HouseAge.ToString());
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.HouseAge.ToString());
                     }
                     else if (text.Contains("物管费："))
                     {
-                        List<HtmlElement> list6 = element4.GetElementsByTagName("input");
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
                         if (this.mArea != null)
                         {
-                            this.curPage.SetFieldValue(list6[0], this.mArea.WuguanFeia);
+                            this.curPage.SetFieldValue(elements[0], this.mArea.WuguanFeia);
                         }
                         else
                         {
-                            this.curPage.SetFieldValue(list6[0], base.CurrentHouseData.PropFee.ToString());
+                            this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.PropFee.ToString());
                         }
                     }
                     else if (text.Contains("标题："))
                     {
-                        List<HtmlElement> list7 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list7[0], CrawlHelper.SubString(base.CurrentHouseData.Title, 0x1c));
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], CrawlHelper.SubString(base.CurrentHouseData.Title, 28));
                     }
                     else if (text.Contains("房型："))
                     {
-                        List<HtmlElement> list8 = element4.GetElementsByTagName("select");
+                        List<HtmlElement> elements = row.GetElementsByTagName("select");
                         HouseType houseType = base.CurrentHouseData.HouseType;
-                        this.curPage.SetSelectByValue(list8[0], houseType.RoomCount.ToString(), 1);
-                        this.curPage.SetSelectByValue(list8[1], houseType.OfficeCount.ToString(), 1);
-                        this.curPage.SetSelectByValue(list8[2], houseType.ToiletCount.ToString(), 1);
-                        this.curPage.SetSelectByValue(list8[3], houseType.ToiletCount.ToString(), 1);
-                        list8 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list8[0], base.CurrentHouseData.BuildArea.ToString());
+                        this.curPage.SetSelectByValue(elements[0], houseType.RoomCount.ToString(), 1);
+                        this.curPage.SetSelectByValue(elements[1], houseType.OfficeCount.ToString(), 1);
+                        this.curPage.SetSelectByValue(elements[2], houseType.ToiletCount.ToString(), 1);
+                        this.curPage.SetSelectByValue(elements[3], houseType.ToiletCount.ToString(), 1);
+                        elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.BuildArea.ToString());
                     }
                     else if (text.Contains("类型："))
                     {
-                        List<HtmlElement> list9 = element4.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list9[0], base.CurrentHouseData.SubTypeName, 1);
-                        this.curPage.SetSelectByText(list9[1], "多层", 1);
-                        this.curPage.SetSelectByText(list9[2], base.CurrentHouseData.ShortGanjiFitmentType, 1);
-                        this.curPage.SetSelectByText(list9[3], base.CurrentHouseData.ShortHouseOri, 1);
+                        List<HtmlElement> elements = row.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(elements[0], base.CurrentHouseData.SubTypeName, 1);
+                        this.curPage.SetSelectByText(elements[1], "多层", 1);
+                        this.curPage.SetSelectByText(elements[2], base.CurrentHouseData.ShortGanjiFitmentType, 1);
+                        this.curPage.SetSelectByText(elements[3], base.CurrentHouseData.ShortHouseOri, 1);
                     }
                     else if (text.Contains("楼层："))
                     {
-                        List<HtmlElement> list10 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list10[0], base.CurrentHouseData.HouseFloor.FloorNum.ToString());
-                        this.curPage.SetFieldValue(list10[1], base.CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        this.curPage.SetFieldValue(elements[1], base.CurrentHouseData.HouseFloor.ProFloor.ToString());
                     }
                     else if (text.Contains("产权："))
                     {
-                        List<HtmlElement> list11 = element4.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list11[0], base.CurrentHouseData.Jzjg, 1);
-                        this.curPage.SetSelectByText(list11[1], base.CurrentHouseData.IsOverFiveYear ? "双证五年外" : "双证五年内", 1);
+                        List<HtmlElement> elements = row.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(elements[0], base.CurrentHouseData.Jzjg, 1);
+                        this.curPage.SetSelectByText(elements[1], base.CurrentHouseData.IsOverFiveYear ? "双证五年外" : "双证五年内", 1);
                     }
                     else if (text.Contains("售价："))
                     {
-                        List<HtmlElement> list12 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list12[0], base.CurrentHouseData.Price.ToString());
-                        float num = (base.CurrentHouseData.Price * 10000f) / base.CurrentHouseData.BuildArea;
-                        this.curPage.SetFieldValue(list12[1], ((int)num).ToString());
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.Price.ToString());
+                        float unitPrice = (base.CurrentHouseData.Price * 10000f) / base.CurrentHouseData.BuildArea;
+                        this.curPage.SetFieldValue(elements[1], ((int)unitPrice).ToString());
                     }
                     else if (text.Contains("租金："))
                     {
-                        List<HtmlElement> list13 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list13[0], base.CurrentHouseData.Price.ToString());
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.Price.ToString());
                     }
                     else if (text.Contains("广告："))
                     {
-                        List<HtmlElement> list14 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list14[0], string.IsNullOrEmpty(base.CurrentHouseData.RentData.YjhTitle) ? base.CurrentHouseData.Title : base.CurrentHouseData.RentData.YjhTitle);
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], string.IsNullOrEmpty(base.CurrentHouseData.RentData.YjhTitle) ? base.CurrentHouseData.Title : base.CurrentHouseData.RentData.YjhTitle);
                     }
                     else if (text.Contains("付款方式："))
                     {
-                        List<HtmlElement> list15 = element4.GetElementsByTagName("input");
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
                         if (base.CurrentHouseData.DataType == HouseDataType.Sale)
                         {
-                            string item = "一次付款";
+                            string payment = "一次付款";
                             if ((base.CurrentHouseData.HouseExtType & 2) == 2)
                             {
-                                item = "银行按揭";
+                                payment = "银行按揭";
                             }
-                            this.curPage.SelectedCheckboxByNextText(list15[0], new List<string> { item });
+                            this.curPage.SelectedCheckboxByNextText(elements[0], new List<string> { payment });
                         }
                         else
                         {
-                            string str7 = "月付";
+                            string payment = "月付";
                             switch (base.CurrentHouseData.RentData.Payment.PayNum)
                             {
                                 case 3:
-                                    str7 = "季度付";
+                                    payment = "季度付";
                                     break;
 
                                 case 6:
-                                    str7 = "半年付";
+                                    payment = "半年付";
                                     break;
 
                                 case 12:
-                                    str7 = "年付";
+                                    payment = "年付";
                                     break;
                             }
-                            this.curPage.SelectedCheckboxByNextText(list15[0], new List<string> { str7 });
+                            this.curPage.SelectedCheckboxByNextText(elements[0], new List<string> { payment });
                         }
                     }
                     else if (text.Contains("配套设施："))
                     {
-                        List<HtmlElement> list16 = element4.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list16[0], base.CurrentHouseData.RentData.HouseHaveString);
+                        List<HtmlElement> elements = row.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], base.CurrentHouseData.RentData.HouseHaveString);
                     }
                     else if (text.Contains("房源描述："))
                     {
-                        List<HtmlElement> list17 = element4.GetElementsByTagName("textarea");
-                        this.curPage.SetFieldValue(list17[0], CrawlHelper.SubString(base.CurrentHouseData.ContentText, 0x7d0));
+                        List<HtmlElement> elements = row.GetElementsByTagName("textarea");
+                        this.curPage.SetFieldValue(elements[0], CrawlHelper.SubString(base.CurrentHouseData.ContentText, 2000));
                     }
                 }
                 this.UploadImages();
@@ -304,36 +307,36 @@ namespace HouseClient
                 if (body.Contains("发布成功"))
                 {
                     string houseUrl = null;
-                    string message = null;
                     string houseId = null;
-                    if (CrawlHelper.TrySubString(body, ".Pubsuccess(\"", "\"", ref houseId))
+                    string pageUrl = null;
+                    if (CrawlHelper.TrySubString(body, ".Pubsuccess(\"", "\"", ref pageUrl))
                     {
-                        houseId = HousePostBase.GetContextUrl(base.CurUrl, houseId);
-                        message = HouseHelper.Instance.GetUrlParamByName(houseId, "id");
+                        pageUrl = HousePostBase.GetContextUrl(base.CurUrl, pageUrl);
+                        houseId = HouseHelper.Instance.GetUrlParamByName(pageUrl, "id");
                     }
-                    houseId = (base.CurrentHouseData.DataType == HouseDataType.Sale) ? "http://2sf.0830e.com/my/houselist.aspx?htype=1" : "http://2sf.0830e.com/my/houselist.aspx?htype=0";
-                    body = base.PostHelper.DownloadString(houseId, houseId);
+                    pageUrl = (base.CurrentHouseData.DataType == HouseDataType.Sale) ? "http://2sf.0830e.com/my/houselist.aspx?htype=1" : "http://2sf.0830e.com/my/houselist.aspx?htype=0";
+                    body = base.PostHelper.DownloadString(pageUrl, pageUrl);
                     HtmlDocument document = HtmlDocument.Create(body);
-                    foreach (HtmlElement element6 in document.GetElementsByTagName("a"))
+                    foreach (HtmlElement link in document.GetElementsByTagName("a"))
                     {
-                        if (element6.GetAttributeString("href", string.Empty).EndsWith(".html"))
+                        if (link.GetAttributeString("href", string.Empty).EndsWith(".html"))
                         {
-                            houseUrl = element6.GetAttributeString("href", string.Empty);
+                            houseUrl = link.GetAttributeString("href", string.Empty);
                             break;
                         }
                     }
-                    base.ItemPostStop(HousePostStatus.Create(true, houseUrl, message));
+                    base.ItemPostStop(HousePostStatus.Create(true, houseUrl, houseId));
                 }
                 else
                 {
-                    string str11 = this.GetErrorMsg(body, "PostHouseData 2:");
-                    base.PostNext(str11);
+                    string msg = this.GetErrorMsg(body, "PostHouseData 2:");
+                    base.PostNext(msg);
                 }
             }
             else
             {
-                string str11 = this.GetErrorMsg(body, "PostHouseData:");
-                base.PostNext(str11);
+                string msg = this.GetErrorMsg(body, "PostHouseData:");
+                base.PostNext(msg);
             }
         }
 
@@ -350,16 +353,16 @@ namespace HouseClient
             postArgs["sessionid"] = "用户标识符,区别用户 可以使用sessionid 如  cft2yfuyzegbahzetmzbgt45.my.addSHouse";
             foreach (HouseImage image in allImages)
             {
-                string str2;
                 postArgs["Filename"] = Path.GetFileName(image.LocalImage);
-                if ((str2 = base.UploadImage(image, postArgs, null, postUrl, base.CurUrl, "Filedata", "application/octet-stream")).StartsWith("http://"))
+                string uploadResult = base.UploadImage(image, postArgs, null, postUrl, base.CurUrl, "Filedata", "application/octet-stream");
+                if (uploadResult.StartsWith("http://"))
                 {
-                    TextField fieldByName = this.curPage.GetFieldByName("imglist");
-                    str2 = str2.Substring(0, str2.LastIndexOf('|'));
-                    string fieldValue = str2.Trim() + "|" + image.Title;
-                    if ((fieldByName != null) && !string.IsNullOrEmpty(fieldByName.FieldValue))
+                    TextField imgListField = this.curPage.GetFieldByName("imglist");
+                    uploadResult = uploadResult.Substring(0, uploadResult.LastIndexOf('|'));
+                    string fieldValue = uploadResult.Trim() + "|" + image.Title;
+                    if ((imgListField != null) && !string.IsNullOrEmpty(imgListField.FieldValue))
                     {
-                        fieldByName.FieldValue = fieldByName.FieldValue + "," + fieldValue;
+                        imgListField.FieldValue = imgListField.FieldValue + "," + fieldValue;
                     }
                     else
                     {
