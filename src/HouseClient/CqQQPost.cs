@@ -99,8 +99,8 @@ namespace HouseClient
             if (iframeUrl == loginUrl)
             {
                 this.PostHelper.DownloadString("http://cq.qq.com/js/common/daid.js");
-                string daid55 = this.CityId == "cq" ? "108" : "109";
-                iframeUrl = "http://ui.ptlogin2.qq.com/cgi-bin/login?hide_title_bar=0&low_login=0&qlogin_auto_login=0&no_verifyimg=1&link_target=blank&appid=5000701&daid=" + daid55 + "&style=12&target=top&s_url=http://esf." + this.CityId + ".qq.com/my/&pt_no_auth=1&style=11&hide_close_icon=1&hide_title_bar=1";
+                string cityDaid = this.CityId == "cq" ? "108" : "109";
+                iframeUrl = "http://ui.ptlogin2.qq.com/cgi-bin/login?hide_title_bar=0&low_login=0&qlogin_auto_login=0&no_verifyimg=1&link_target=blank&appid=5000701&daid=" + cityDaid + "&style=12&target=top&s_url=http://esf." + this.CityId + ".qq.com/my/&pt_no_auth=1&style=11&hide_close_icon=1&hide_title_bar=1";
             }
 
             body = this.PostHelper.DownloadString(iframeUrl, loginUrl);
@@ -142,13 +142,13 @@ namespace HouseClient
                 curPage = HousePostWebPage.Create(body);
 
                 GetAutoImageCode();
-                string loginUrl3 = "http://xui.ptlogin2.qq.com/cgi-bin/qlogin?domain=qq.com&lang=" + lang + "&qtarget=1&jumpname=&appid=" + appId + "&param=u1%253Dhttp%25253A%25252F%25252Fesf." + this.CityId + ".qq.com%25252F" + this.userType + "%25252F&s_url=http%253A%252F%252Fesf." + this.CityId + ".qq.com%252F" + this.userType + "%252F&mibao_css=&low_login=0&daid=" + daid + "&style=" + ptui_style + "&authParamUrl=&needVip=1&ptui_version=" + ptui_version;
-                this.PostHelper.DownloadString(loginUrl3, iframeUrl);
-                string imgCodeUrl = "http://ptlogin2.qq.com/getface?appid="+appId+"&imgtype=3&encrytype=0&devtype=0&keytpye=0&uin="+CurrentSiteUser.UserName+"&r=0.48362260847352445";
-                this.PostHelper.DownloadString(imgCodeUrl, loginUrl3);
+                string qloginUrl = "http://xui.ptlogin2.qq.com/cgi-bin/qlogin?domain=qq.com&lang=" + lang + "&qtarget=1&jumpname=&appid=" + appId + "&param=u1%253Dhttp%25253A%25252F%25252Fesf." + this.CityId + ".qq.com%25252F" + this.userType + "%25252F&s_url=http%253A%252F%252Fesf." + this.CityId + ".qq.com%252F" + this.userType + "%252F&mibao_css=&low_login=0&daid=" + daid + "&style=" + ptui_style + "&authParamUrl=&needVip=1&ptui_version=" + ptui_version;
+                this.PostHelper.DownloadString(qloginUrl, iframeUrl);
+                string faceUrl = "http://ptlogin2.qq.com/getface?appid="+appId+"&imgtype=3&encrytype=0&devtype=0&keytpye=0&uin="+CurrentSiteUser.UserName+"&r=0.48362260847352445";
+                this.PostHelper.DownloadString(faceUrl, qloginUrl);
 
-                string imgCodeUrl2 = "http://ptlogin2.qq.com/ptqrshow?appid="+appId+"&e=2&l=M&s=3&d=72&v=4&t=0.5836108501534909&daid="+daid;
-                this.PostHelper.DownloadString(imgCodeUrl2, iframeUrl);
+                string qrCodeUrl = "http://ptlogin2.qq.com/ptqrshow?appid="+appId+"&e=2&l=M&s=3&d=72&v=4&t=0.5836108501534909&daid="+daid;
+                this.PostHelper.DownloadString(qrCodeUrl, iframeUrl);
 
                 GetLoginCookie();
 
@@ -304,10 +304,9 @@ namespace HouseClient
         public string GetPassword(string qq, string password, string verifycode)
         {
             uin = uin.Replace("\\x", "");
-            string endStr = hexchar2bin(md5(password).ToUpper());
-            string endStr1 = md5(endStr + hexchar2bin(uin)).ToUpper();
-            string endStr2 = md5(endStr1 + verifycode.ToUpper()).ToUpper();
-            return endStr2;
+            string passwordHash = hexchar2bin(md5(password).ToUpper());
+            string saltedHash = md5(passwordHash + hexchar2bin(uin)).ToUpper();
+            return md5(saltedHash + verifycode.ToUpper()).ToUpper();
         }
 
         #endregion
@@ -346,8 +345,7 @@ namespace HouseClient
         public override Image ReGetImageCode()
         {
             string url = "http://captcha.qq.com/getimage?uin="+this.CurrentSiteUser.UserName+"&aid="+appId+"&" + _ran.Next().ToString();
-            Image img = PostHelper.GetImage(url, CurUrl, null);
-            return img;
+            return PostHelper.GetImage(url, CurUrl, null);
         }
 
         public override void ReGetImageCode(System.Action<System.Drawing.Image> callback)
@@ -495,9 +493,9 @@ namespace HouseClient
                     }
                     else
                     {
-                        string ss = null;
-                        CrawlHelper.TrySubString(body, "avatar\":", ",", ref ss);
-                        curPage.SetValue("avatar", ss);
+                        string avatarId = null;
+                        CrawlHelper.TrySubString(body, "avatar\":", ",", ref avatarId);
+                        curPage.SetValue("avatar", avatarId);
                     }
                 }
             }
@@ -646,8 +644,8 @@ namespace HouseClient
 
 
             Hashtable container = JSON.JsonDecode(body) as Hashtable;
-            Hashtable con1 = container != null ? container["tip"] as Hashtable : null;
-            if (con1 != null && con1["code"].ToString() == "0")
+            Hashtable tip = container != null ? container["tip"] as Hashtable : null;
+            if (tip != null && tip["code"].ToString() == "0")
             {
                 string refId = null;
                 string adUrl = null;
@@ -671,7 +669,7 @@ namespace HouseClient
             }
             else
             {
-                PostNext(con1 != null ? con1["message"].ToString() : GetErrorMsg(body, "WriteForm:"));
+                PostNext(tip != null ? tip["message"].ToString() : GetErrorMsg(body, "WriteForm:"));
             }
         }
         string areaId = null;
@@ -719,45 +717,45 @@ namespace HouseClient
                     foreach (HtmlElement ele in doc.GetElementsByTagName("a"))
                     {
                         string key = ele.GetAttributeString("k", string.Empty);
-                        string vale = ele.GetAttributeString("v", string.Empty);
-                        dictZones[key] = vale;
+                        string value = ele.GetAttributeString("v", string.Empty);
+                        dictZones[key] = value;
                     }
                 }
 
-                string id = null;
-                string value22 = null;
+                string zoneName = null;
+                string zoneId = null;
                 foreach (var v in dictZones)
                 {
-                    if (string.IsNullOrEmpty(id))
+                    if (string.IsNullOrEmpty(zoneName))
                     {
-                        value22 = v.Key;
-                        id = v.Value;
+                        zoneId = v.Key;
+                        zoneName = v.Value;
                     }
                     if (CrawlHelper.ContainsString(v.Value, CurrentHouseData.CommName))
                     {
-                        value22 = v.Key;
-                        id = v.Value;
+                        zoneId = v.Key;
+                        zoneName = v.Value;
                         break;
                     }
                 }
                 HousePostWebPage createAreaPage = new HousePostWebPage();
-                createAreaPage.SetValue("city_zone_id", value22);
+                createAreaPage.SetValue("city_zone_id", zoneId);
                 createAreaPage.SetValue("name", CurrentHouseData.AreaName);
                 createAreaPage.SetValue("address", CurrentHouseData.Address);
                 string createUrl = "http://esf." + this.CityId + ".qq.com/c=service&m=community_create";
                 PostHelper.PostForm(createUrl, CurUrl, createAreaPage, null, ref responseStr);
 
                 container = JSON.JsonDecode(responseStr) as Hashtable;
-                Hashtable con1 = container != null ? container["tip"] as Hashtable : null;
-                if (con1 != null && con1["code"].ToString() == "1")
+                Hashtable tip = container != null ? container["tip"] as Hashtable : null;
+                if (tip != null && tip["code"].ToString() == "1")
                 {
-                    Hashtable con2 = container["data"] as Hashtable;
-                    areaId = con2["community_id"].ToString();
+                    Hashtable data = container["data"] as Hashtable;
+                    areaId = data["community_id"].ToString();
                     areaName = CurrentHouseData.AreaName;
                 }
                 else
                 {
-                    _errorMsg = con1 != null ? con1["message"].ToString() : GetErrorMsg(responseStr, "GetAreaInfo:");
+                    _errorMsg = tip != null ? tip["message"].ToString() : GetErrorMsg(responseStr, "GetAreaInfo:");
                 }
 
 
