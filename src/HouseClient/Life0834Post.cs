@@ -214,10 +214,10 @@ namespace HouseClient
                     {
                         // The callback text is split on single quotes, and element 1 is used as
                         // the uploaded image's src.
-                        string[] carr = HouseHelper.Instance.ParseJsParam(imageBody, '\'');
+                        string[] callbackArgs = HouseHelper.Instance.ParseJsParam(imageBody, '\'');
                         // Each photo becomes a 500x400 img tag followed by its title as a caption.
                         // The collected tags are appended to the description below.
-                        imageContent.Append("<img width='500' height='400' title='" + item.Title + "' src='" + carr[1] + "' /><br />" + item.Title + "<br />");
+                        imageContent.Append("<img width='500' height='400' title='" + item.Title + "' src='" + callbackArgs[1] + "' /><br />" + item.Title + "<br />");
                     }
                 }
                 // Fields are located by each table row's label text rather than by input names. A
